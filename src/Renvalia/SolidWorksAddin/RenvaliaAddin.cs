@@ -33,6 +33,56 @@ namespace Renvalia.SolidWorksAddin
             AssemblyResolver.Install();
         }
 
+        /// <summary>
+        /// Called by SOLIDWORKS when it loads the add-in: makes the Task Pane tab and the pane in it.
+        /// A failure leaves nothing behind and answers false, so SOLIDWORKS reports the add-in as
+        /// not loaded instead of keeping half a tab.
+        /// </summary>
+        public bool ConnectToSW(object ThisSW, int Cookie)
+        {
+            try
+            {
+                swApp = (ISldWorks)ThisSW;
+                Log.Info("connect: add-in " + AddinInfo.Version + ", SOLIDWORKS " + swApp.RevisionNumber());
+                taskpane = CreateTaskpane();
+                // A plain += : the tab is a local interop type, so no COM event provider is involved.
+                taskpane.TaskPaneActivateNotify += OnTaskPaneActivate;
+                pane = CreatePane(taskpane);
+                return true;
+            }
+            catch (Exception ex)
+            {
+                Log.Error("connect failed", ex);
+                Cleanup();
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Undoes whatever ConnectToSW got done. Each step is guarded and the fields are cleared
+        /// first, so a second call, or one after a half-done connect, is harmless.
+        /// </summary>
+        void Cleanup()
+        {
+            var view = taskpane;
+            var control = pane;
+            taskpane = null;
+            pane = null;
+            swApp = null;
+            if (view != null)
+            {
+                try { view.TaskPaneActivateNotify -= OnTaskPaneActivate; }
+                catch (Exception ex) { Log.Warn("unhooking the Task Pane event failed", ex); }
+            }
+            // Disposing the pane stops its watchdog.
+            if (control != null) control.Dispose();
+            if (view != null)
+            {
+                try { view.DeleteView(); }
+                catch (Exception ex) { Log.Warn("deleting the Task Pane tab failed", ex); }
+            }
+        }
+
         public bool DisconnectFromSW()
         {
             try
@@ -86,6 +136,7 @@ namespace Renvalia.SolidWorksAddin
                     if (tp == null)
                         Log.Warn("CreateTaskpaneView3 returned null (SOLIDWORKS rejected the icons?): "
                             + string.Join("; ", sized) + ". Falling back to CreateTaskpaneView2.");
+                    else Log.Info("task pane tab made with CreateTaskpaneView3");
                 }
                 catch (Exception ex) { Log.Warn("CreateTaskpaneView3 failed; falling back to CreateTaskpaneView2", ex); }
             }

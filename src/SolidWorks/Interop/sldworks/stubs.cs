@@ -37,6 +37,48 @@ namespace SolidWorks.Interop.sldworks
             [In, MarshalAs(UnmanagedType.Struct)] object ImageList,
             [In, MarshalAs(UnmanagedType.BStr)] string ToolTip);
     }
+
+    [ComImport]
+    [Guid("EDBBA0E9-B701-419E-A4AE-3409DBF12D40")]
+    [TypeIdentifier]
+    public interface ITaskpaneView
+    {
+        [DispId(7)]
+        bool DeleteView();
+
+        [DispId(13)]
+        bool DisplayWindowFromHandlex64([In] long WindowHandle);
+    }
+
+    /// <summary>
+    /// The Task Pane view's event source, a dispinterface: SOLIDWORKS calls it by DispId.
+    /// </summary>
+    [ComImport]
+    [Guid("D78003D7-378A-46D5-93B3-BCD8ABC9D34B")]
+    [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
+    [TypeIdentifier]
+    public interface DTaskpaneViewEvents
+    {
+        [DispId(1)]
+        int TaskPaneActivateNotify();
+    }
+
+    [TypeIdentifier("83A33D31-27C5-11CE-BFD4-00400513BB57", "SolidWorks.Interop.sldworks.DTaskpaneViewEvents_Event")]
+    public interface DTaskpaneViewEvents_Event
+    {
+        event DTaskpaneViewEvents_TaskPaneActivateNotifyEventHandler TaskPaneActivateNotify;
+    }
+
+    /// <summary>
+    /// The coclass interface SOLIDWORKS hands back for a Task Pane tab: the view's methods plus its
+    /// events.
+    /// </summary>
+    [ComImport]
+    [Guid("EDBBA0E9-B701-419E-A4AE-3409DBF12D40")]
+    [TypeIdentifier]
+    public interface TaskpaneView : ITaskpaneView, DTaskpaneViewEvents_Event
+    {
+    }
 }
 namespace SolidWorks.Interop.swpublished
 {
