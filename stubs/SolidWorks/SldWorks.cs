@@ -23,7 +23,9 @@ namespace SldWorks
         static void Main()
         {
             Application.EnableVisualStyles();
-            Application.Run(new SldWorksWindow());
+            var window = new SldWorksWindow();
+            window.Load += delegate { window.LoadAddins(); };
+            Application.Run(window);
         }
     }
 
@@ -43,9 +45,9 @@ namespace SldWorks
             TaskPane.ImageList = new ImageList();
             // SOLIDWORKS' own first tab, so there is a tab to switch from.
             TaskPane.TabPages.Add(new TabPage("Resources"));
-            TaskPane.Selected += delegate(object sender, TabControlEventArgs e)
+            TaskPane.SelectedIndexChanged += delegate
             {
-                var view = e.TabPage == null ? null : e.TabPage.Tag as TaskpaneTab;
+                var view = TaskPane.SelectedTab == null ? null : TaskPane.SelectedTab.Tag as TaskpaneTab;
                 if (view != null) view.Activate();
             };
             var side = new Panel { Dock = DockStyle.Right, Width = 420 };
@@ -54,11 +56,11 @@ namespace SldWorks
             Controls.Add(new Panel { Dock = DockStyle.Fill, BackColor = Color.WhiteSmoke });
             Controls.Add(side);
             Controls.Add(status);
-            Load += delegate { LoadAddins(); };
             FormClosing += delegate { DisconnectAll(); };
         }
 
-        void LoadAddins()
+        /// <summary>Loads the add-ins registered to load at startup.</summary>
+        public void LoadAddins()
         {
             using (var registered = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\SolidWorks\AddIns"))
             using (var startup = Registry.CurrentUser.OpenSubKey(@"Software\SolidWorks\AddInsStartup"))
