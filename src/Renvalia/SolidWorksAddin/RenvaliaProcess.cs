@@ -201,6 +201,8 @@ namespace Renvalia.SolidWorksAddin
             catch (FileNotFoundException) { return null; }
             catch (DirectoryNotFoundException) { return null; }
             catch (IOException) { return null; }
+            // A file pending deletion opens as access denied.
+            catch (UnauthorizedAccessException) { return null; }
 
             try
             {
@@ -257,8 +259,8 @@ namespace Renvalia.SolidWorksAddin
             catch (WebException ex)
             {
                 // An HTTP error status or a dead port: not ours.
-                var res = ex.Response as HttpWebResponse;
-                error = res != null ? "HTTP " + (int)res.StatusCode : ex.Status.ToString();
+                using (var res = ex.Response as HttpWebResponse)
+                    error = res != null ? "HTTP " + (int)res.StatusCode : ex.Status.ToString();
                 return false;
             }
             catch (Exception ex)

@@ -42,6 +42,7 @@ namespace Renvalia.SolidWorksAddin
             // Waits at most a second; the thread is background, so a tick blocked in a start does
             // not hold the process open.
             try{thread.Join(TimeSpan.FromSeconds(1));}catch{}
+            wake.Close();
         }
         private void Run()
         {

@@ -11,6 +11,7 @@ namespace SolidWorks.Interop.sldworks
 
     [ComImport]
     [Guid("83A33D22-27C5-11CE-BFD4-00400513BB57")]
+    [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
     [TypeIdentifier]
     public interface ISldWorks
     {
@@ -40,6 +41,7 @@ namespace SolidWorks.Interop.sldworks
 
     [ComImport]
     [Guid("EDBBA0E9-B701-419E-A4AE-3409DBF12D40")]
+    [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
     [TypeIdentifier]
     public interface ITaskpaneView
     {
