@@ -7,8 +7,8 @@ namespace Renvalia.SolidWorksAddin
     internal static class StatusPage
     {
         /// <summary>
-        /// Shared document head and styles; both pages append their body markup and close with the
-        /// same ending as Tail.
+        /// Shared document head and styles; both pages append their body markup and close with
+        /// Tail.
         /// </summary>
         private const string Head = "<!doctype html>\n"+"<html lang=\"en\"><head><meta charset=\"utf-8\">\n"+
             "<meta name=\"viewport\" content=\"width=device-width,initial-scale=1\">\n"+
@@ -43,7 +43,7 @@ namespace Renvalia.SolidWorksAddin
             // Reduced-motion users get the knob without animation through the media query in Head.
             return Head+"<div class=\"knob turning\" aria-hidden=\"true\"><i></i></div>"+
                 "<h1>"+Html(text)+"</h1>"+
-                "</main></body></html>";
+                Tail;
         }
         public static string Error(string reason, string logFile)
         {
@@ -57,7 +57,7 @@ namespace Renvalia.SolidWorksAddin
                 "<script>document.getElementById('retry').addEventListener('click',function(){"+
                 "this.disabled=true;this.textContent='Starting…';"+
                 "if(window.chrome&&window.chrome.webview){window.chrome.webview.postMessage('retry');}});</script>"+
-                "</main></body></html>";
+                Tail;
         }
         /// <summary>
         /// Every caller-supplied string passes through here so a reason or path holding markup
