@@ -224,7 +224,7 @@ namespace Renvalia.SolidWorksAddin
                 using (var key = hkcu.CreateSubKey(AddInsStartupKey + clsid))
                 {
                     // Written under HKCU, so it applies only to the user who ran registration.
-                    key.SetValue(null, attr.LoadAtStartup != false ? 1 : 0, RegistryValueKind.DWord);
+                    key.SetValue(null, attr.LoadAtStartup ? 1 : 0, RegistryValueKind.DWord);
                 }
                 Log.Info("registered " + clsid + " for SOLIDWORKS (RegAsm)");
             }
