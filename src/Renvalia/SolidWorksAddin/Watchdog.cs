@@ -76,9 +76,9 @@ namespace Renvalia.SolidWorksAddin
                 // A retry reconnects even to the same healthy server, reloading the pane.
                 if(current==null||!found.SameAs(current)||retry)
                 {
-                    Log.Info((current!=null
+                    Log.Info(current!=null
                         ?"renvalia moved to "+found+"; reconnecting"
-                        :"connected to renvalia ("+found+")"));
+                        :"connected to renvalia ("+found+")");
                     Connect(found);
                 }
                 return HealthyInterval;
@@ -129,7 +129,7 @@ namespace Renvalia.SolidWorksAddin
                 TimeSpan backoff=Backoff(failedStarts);
                 nextStartAt=DateTime.UtcNow+backoff;
                 Log.Warn("renvalia could not start (attempt "+failedStarts
-                    +", next automatic try in "+((int)backoff.TotalSeconds)+" s): "+e.Message,null);
+                    +", next automatic try in "+(int)backoff.TotalSeconds+" s): "+e.Message,null);
                 Show(v=>v.ShowError(e.Message));
                 return WaitingInterval;
             }
