@@ -241,10 +241,10 @@ namespace Renvalia.SolidWorksAddin
                 req.Accept = "application/json";
                 req.Headers["X-Renvalia-Token"] = inst.Token;
                 using (var res = (HttpWebResponse)req.GetResponse())
-                using (var stream = new StreamReader(res.GetResponseStream(), System.Text.Encoding.UTF8))
+                using (var reader = new StreamReader(res.GetResponseStream(), System.Text.Encoding.UTF8))
                 {
                     if (res.StatusCode != HttpStatusCode.OK) { error = "HTTP " + (int)res.StatusCode; return false; }
-                    var body = stream.ReadToEnd();
+                    var body = reader.ReadToEnd();
                     var doc = new System.Web.Script.Serialization.JavaScriptSerializer().DeserializeObject(body) as Dictionary<string, object>;
                     object ok, app;
                     // Both "ok": true and "app": "renvalia" are required; any other local server on
