@@ -170,8 +170,7 @@ namespace Renvalia.SolidWorksAddin
             {
                 // Forces the window handle to exist so it can be handed to SOLIDWORKS.
                 control.CreateControl();
-                var handle = control.Handle;
-                if (!view.DisplayWindowFromHandlex64(handle.ToInt64()))
+                if (!view.DisplayWindowFromHandlex64(control.Handle.ToInt64()))
                     throw new InvalidOperationException("SOLIDWORKS refused to show the pane window (DisplayWindowFromHandlex64).");
 
                 // Start after the message loop runs, and never let a failure drag Connect down.
